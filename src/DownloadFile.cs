@@ -1,0 +1,145 @@
+using System;
+using System.Net;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
+
+namespace GalraNo.Mobile.D2d.AutoUpdate
+{
+    public class DownloadFile
+    {
+        /// <summary>
+        /// Download the s3 bucket GalranoD2d folder for the autoupdate feature.
+        /// </summary>
+        /// <param name="GalraNoD2DPowerShellFolder">Folder that receives the PowerShell script.</param>
+        /// <param name="FileName">File name with the .zip extention.</param>
+        /// <param name="Environment">environment dev, stage, prod.</param>
+        public void DownloadFileFromS3(string GalraNoD2DPowerShellFolder, string FileName, string Environment)
+        {
+            string tempFolderName = "temp\\";
+            Environment = Environment.Trim();
+            Console.WriteLine("Downloading the PowerShell file..");
+            //Create folder
+            CreateFolder(GalraNoD2DPowerShellFolder, Environment, tempFolderName);
+
+            string s3Url = SetEnvInS3Bucketurl(Environment);
+            Console.WriteLine(s3Url);
+            SetSslProtocols(GalraNoD2DPowerShellFolder, FileName, tempFolderName, s3Url);
+
+        }
+
+        private void SetSslProtocols(string GalraNoD2DPowerShellFolder, string FileName, string tempFolderName, string s3Url)
+        {
+            // Create an instance of HttpClientHandler
+            var httpClientHandler = new HttpClientHandler();
+
+            // Accept only certificates that pass validation
+            httpClientHandler.ServerCertificateCustomValidationCallback = (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
+
+            // Set the SSL protocols
+            httpClientHandler.SslProtocols = System.Security.Authentication.SslProtocols.Tls12 
+                                             | System.Security.Authentication.SslProtocols.Tls13;
+
+            // Create the HttpClient with the configured handler
+            using (var httpClientHandler1 = httpClientHandler)
+            {
+                DownloadAutoUpdateZipFolder(GalraNoD2DPowerShellFolder, FileName, tempFolderName, s3Url, httpClientHandler1);
+            }
+        }
+
+        private void DownloadAutoUpdateZipFolder(string GalraNoD2DPowerShellFolder, string FileName, string tempFolderName, string s3Url, HttpClientHandler httpClientHandler)
+        {
+            string getFileName = Path.GetFileName(FileName + ".zip");
+            string zipFilePath = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName, getFileName);
+
+            var downloadAutoupdateClient = new WebClient();
+            downloadAutoupdateClient.DownloadFile(s3Url, zipFilePath);
+            Console.WriteLine("Download completed!");
+            zipFilePath = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName, getFileName);
+            ExtractZip(zipFilePath, GalraNoD2DPowerShellFolder, FileName, tempFolderName);
+        }
+
+
+        private void CreateFolder(string GalraNoD2DPowerShellFolder, string environment, string tempFolderName)
+        {
+            string targetDirectory = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName);
+            Console.WriteLine(targetDirectory);
+
+            // Check if the directory exists
+            if (!Directory.Exists(targetDirectory))
+            {
+                // Create the directory if it doesn't exist
+                Directory.CreateDirectory(targetDirectory);
+            }
+
+            //Environment setup new method
+            SetEnvironment(GalraNoD2DPowerShellFolder, environment);            
+
+        }
+
+        private string SetEnvInS3Bucketurl(string Environment)
+        {
+            string s3Url = string.Empty;
+            if (Environment.ToLower() != EnumEnvironmentType.prod.ToString())
+            {
+                s3Url = $"https://d2d-package-{Environment}.downloads.example/Autoupdate/AutoUpdate.zip";
+            }
+            else
+            {
+                s3Url = $"https://d2d-package.downloads.example/Autoupdate/AutoUpdate.zip";
+            }
+            return s3Url;
+        }
+
+        private void SetEnvironment(string GalraNoD2DPowerShellFolder, string Environment)
+        {
+            StreamWriter writeEnvironmentFile = new StreamWriter(new FileStream(Path.Combine(GalraNoD2DPowerShellFolder, "environment.txt"), FileMode.Create, FileAccess.Write));
+            writeEnvironmentFile.Write(Environment.Trim());
+            writeEnvironmentFile.Close();
+        }              
+
+        private void ExtractZip(string zipFilePath, string destinationFolder, string FileName, string tempFolderName)
+        {
+            string deleteTempFolder = Path.Combine(destinationFolder, tempFolderName);
+            FileName += ".ps1";
+            string targetFileName = "PowerShellAutoUpdateScript.ps1";
+            Console.WriteLine(Path.Combine(destinationFolder, tempFolderName));
+
+            ZipFile.ExtractToDirectory(zipFilePath, Path.Combine(destinationFolder, tempFolderName));
+            PlaceThePowerShellScriptToDestinationFolder(destinationFolder, FileName, tempFolderName, targetFileName);
+            DeleteTempFolder(deleteTempFolder);
+            Console.WriteLine("File delete successfully.");
+        }
+
+        private static void PlaceThePowerShellScriptToDestinationFolder(string destinationFolder, string FileName, string tempFolderName, string targetFileName)
+        {
+            string sourceFolderPathInTemp = Path.Combine(destinationFolder, tempFolderName, targetFileName);
+            Console.WriteLine("File copied start.");
+            Console.WriteLine(sourceFolderPathInTemp);
+
+            DeleteFile(destinationFolder, FileName);
+
+            File.Move(Path.Combine(destinationFolder, tempFolderName, @"PowerShell\", targetFileName), Path.Combine(destinationFolder, FileName));
+            Console.WriteLine("File copied successfully.");
+            Console.WriteLine(sourceFolderPathInTemp + tempFolderName);
+        }
+
+        private static void DeleteFile(string destinationFolder, string FileName)
+        {
+            string targetFolderPath = Path.Combine(destinationFolder, FileName);
+            Console.WriteLine(" Delete File " + targetFolderPath);
+
+            // Check if the directory exists
+            if (!Directory.Exists(targetFolderPath))
+            {
+                File.Delete(targetFolderPath);
+            }
+        }
+
+        private static void DeleteTempFolder(string deleteTempFolder)
+        {
+            // Delete the folder and its contents
+            Directory.Delete(deleteTempFolder, true);
+        }
+    }
+}
