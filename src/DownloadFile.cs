@@ -88,6 +88,11 @@ namespace GalraNo.Mobile.D2d.AutoUpdate
             {
                 s3Url = $"https://d2d-package.downloads.example/Autoupdate/AutoUpdate.zip";
             }
+            string s3Endpoint = System.Environment.GetEnvironmentVariable("S3_ENDPOINT");
+            if (!string.IsNullOrEmpty(s3Endpoint))
+            {
+                s3Url = s3Endpoint + "/" + s3Url.Substring("https://".Length);
+            }
             return s3Url;
         }
 
@@ -119,7 +124,7 @@ namespace GalraNo.Mobile.D2d.AutoUpdate
 
             DeleteFile(destinationFolder, FileName);
 
-            File.Move(Path.Combine(destinationFolder, tempFolderName, @"PowerShell\", targetFileName), Path.Combine(destinationFolder, FileName));
+            File.Move(Path.Combine(destinationFolder, tempFolderName, "PowerShell", targetFileName), Path.Combine(destinationFolder, FileName));
             Console.WriteLine("File copied successfully.");
             Console.WriteLine(sourceFolderPathInTemp + tempFolderName);
         }

@@ -1,0 +1,1 @@
+Write-Output "GalraNoD2D auto update script: stage"
