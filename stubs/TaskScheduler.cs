@@ -48,15 +48,15 @@ namespace Microsoft.Win32.TaskScheduler
 
         public void DeleteTask(string name, bool exceptionOnNotExists)
         {
-            if (!File.Exists(TaskFile(name)))
+            string taskFile = TaskFile(name);
+            if (File.Exists(taskFile))
             {
-                if (exceptionOnNotExists)
-                {
-                    throw new FileNotFoundException("The task does not exist.", name);
-                }
-                return;
+                File.Delete(taskFile);
             }
-            File.Delete(TaskFile(name));
+            else if (exceptionOnNotExists)
+            {
+                throw new FileNotFoundException("The task does not exist.", name);
+            }
         }
 
         public void RegisterTaskDefinition(string name, TaskDefinition definition)
