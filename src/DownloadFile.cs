@@ -52,8 +52,10 @@ namespace GalraNo.Mobile.D2d.AutoUpdate
             string getFileName = Path.GetFileName(FileName + ".zip");
             string zipFilePath = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName, getFileName);
 
-            var downloadAutoupdateClient = new WebClient();
-            downloadAutoupdateClient.DownloadFile(s3Url, zipFilePath);
+            using (var downloadAutoupdateClient = new WebClient())
+            {
+                downloadAutoupdateClient.DownloadFile(s3Url, zipFilePath);
+            }
             Console.WriteLine("Download completed!");
             zipFilePath = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName, getFileName);
             ExtractZip(zipFilePath, GalraNoD2DPowerShellFolder, FileName, tempFolderName);
@@ -64,6 +66,12 @@ namespace GalraNo.Mobile.D2d.AutoUpdate
         {
             string targetDirectory = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName);
             Console.WriteLine(targetDirectory);
+
+            // Delete what an earlier run that stopped partway left in the temp folder
+            if (Directory.Exists(targetDirectory))
+            {
+                DeleteTempFolder(targetDirectory);
+            }
 
             // Check if the directory exists
             if (!Directory.Exists(targetDirectory))

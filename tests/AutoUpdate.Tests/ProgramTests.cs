@@ -64,6 +64,8 @@ namespace GalraNo.Mobile.D2d.AutoUpdate.Tests
         {
             Assert.Contains("The scheduled task does not exist.", RunMain(""));
             File.WriteAllText(Path.Combine(HelperConstant.POWERSHELL_PATH, HelperConstant.FILE_NAME + ".ps1"), "old script");
+            string leftOver = Directory.CreateDirectory(Path.Combine(HelperConstant.POWERSHELL_PATH, HelperConstant.TEMP_FOLDER, "PowerShell")).FullName;
+            File.WriteAllText(Path.Combine(leftOver, "PowerShellAutoUpdateScript.ps1"), "left over");
 
             Assert.Contains("The scheduled task has been deleted.", RunMain(""));
 
