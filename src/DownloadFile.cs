@@ -16,7 +16,7 @@ namespace GalraNo.Mobile.D2d.AutoUpdate
         /// <param name="Environment">environment dev, stage, prod.</param>
         public void DownloadFileFromS3(string GalraNoD2DPowerShellFolder, string FileName, string Environment)
         {
-            string tempFolderName = "temp\\";
+            string tempFolderName = HelperConstant.TEMP_FOLDER;
             Environment = Environment.Trim();
             Console.WriteLine("Downloading the PowerShell file..");
             //Create folder
