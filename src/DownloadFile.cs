@@ -41,9 +41,9 @@ namespace GalraNo.Mobile.D2d.AutoUpdate
                                              | System.Security.Authentication.SslProtocols.Tls13;
 
             // Create the HttpClient with the configured handler
-            using (var httpClientHandler1 = httpClientHandler)
+            using (httpClientHandler)
             {
-                DownloadAutoUpdateZipFolder(GalraNoD2DPowerShellFolder, FileName, tempFolderName, s3Url, httpClientHandler1);
+                DownloadAutoUpdateZipFolder(GalraNoD2DPowerShellFolder, FileName, tempFolderName, s3Url, httpClientHandler);
             }
         }
 
