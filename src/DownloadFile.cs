@@ -49,15 +49,15 @@ namespace GalraNo.Mobile.D2d.AutoUpdate
 
         private void DownloadAutoUpdateZipFolder(string GalraNoD2DPowerShellFolder, string FileName, string tempFolderName, string s3Url, HttpClientHandler httpClientHandler)
         {
-            string getFileName = Path.GetFileName(FileName + ".zip");
-            string zipFilePath = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName, getFileName);
+            string zipFileName = Path.GetFileName(FileName + ".zip");
+            string zipFilePath = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName, zipFileName);
 
             using (var downloadAutoupdateClient = new WebClient())
             {
                 downloadAutoupdateClient.DownloadFile(s3Url, zipFilePath);
             }
             Console.WriteLine("Download completed!");
-            zipFilePath = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName, getFileName);
+            zipFilePath = Path.Combine(GalraNoD2DPowerShellFolder, tempFolderName, zipFileName);
             ExtractZip(zipFilePath, GalraNoD2DPowerShellFolder, FileName, tempFolderName);
         }
 
@@ -113,46 +113,46 @@ namespace GalraNo.Mobile.D2d.AutoUpdate
 
         private void ExtractZip(string zipFilePath, string destinationFolder, string FileName, string tempFolderName)
         {
-            string deleteTempFolder = Path.Combine(destinationFolder, tempFolderName);
+            string tempFolderPath = Path.Combine(destinationFolder, tempFolderName);
             FileName += ".ps1";
             string targetFileName = "PowerShellAutoUpdateScript.ps1";
             Console.WriteLine(Path.Combine(destinationFolder, tempFolderName));
 
             ZipFile.ExtractToDirectory(zipFilePath, Path.Combine(destinationFolder, tempFolderName));
             PlaceThePowerShellScriptToDestinationFolder(destinationFolder, FileName, tempFolderName, targetFileName);
-            DeleteTempFolder(deleteTempFolder);
+            DeleteTempFolder(tempFolderPath);
             Console.WriteLine("File delete successfully.");
         }
 
         private static void PlaceThePowerShellScriptToDestinationFolder(string destinationFolder, string FileName, string tempFolderName, string targetFileName)
         {
-            string sourceFolderPathInTemp = Path.Combine(destinationFolder, tempFolderName, targetFileName);
+            string sourceFilePathInTemp = Path.Combine(destinationFolder, tempFolderName, targetFileName);
             Console.WriteLine("File copied start.");
-            Console.WriteLine(sourceFolderPathInTemp);
+            Console.WriteLine(sourceFilePathInTemp);
 
             DeleteFile(destinationFolder, FileName);
 
             File.Move(Path.Combine(destinationFolder, tempFolderName, "PowerShell", targetFileName), Path.Combine(destinationFolder, FileName));
             Console.WriteLine("File copied successfully.");
-            Console.WriteLine(sourceFolderPathInTemp + tempFolderName);
+            Console.WriteLine(sourceFilePathInTemp + tempFolderName);
         }
 
         private static void DeleteFile(string destinationFolder, string FileName)
         {
-            string targetFolderPath = Path.Combine(destinationFolder, FileName);
-            Console.WriteLine(" Delete File " + targetFolderPath);
+            string targetFilePath = Path.Combine(destinationFolder, FileName);
+            Console.WriteLine(" Delete File " + targetFilePath);
 
             // Check if the directory exists
-            if (!Directory.Exists(targetFolderPath))
+            if (!Directory.Exists(targetFilePath))
             {
-                File.Delete(targetFolderPath);
+                File.Delete(targetFilePath);
             }
         }
 
-        private static void DeleteTempFolder(string deleteTempFolder)
+        private static void DeleteTempFolder(string tempFolderPath)
         {
             // Delete the folder and its contents
-            Directory.Delete(deleteTempFolder, true);
+            Directory.Delete(tempFolderPath, true);
         }
     }
 }
